@@ -15,8 +15,8 @@ public sealed class ConfigRegisterResult
     /// Skipped, AlreadySet and WrittenUnverified do not count as problems.
     /// </summary>
     public bool IsProblem => Status is ConfigWriteStatus.Mismatch
-        or ConfigWriteStatus.Rejected
-        or ConfigWriteStatus.Failed;
+        or ConfigWriteStatus.WriteFailed
+        or ConfigWriteStatus.ReadBackFailed;
 
     public string Name { get; set; } = string.Empty;
     public string Before { get; set; } = string.Empty;

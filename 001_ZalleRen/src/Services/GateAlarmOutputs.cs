@@ -22,9 +22,9 @@ public static class GateAlarmOutputs
             result.LedOk = gate.FlashLed(a.LedOnTime, a.LedOffTime, a.LedCount, a.LedEnable);
         // Relay index 0 is the first relay and 1 the second; a time of zero or below skips it.
         if (a.Relay1Time > 0)
-            result.Relay1Ok = gate.SetRelay(0, on: true, timeMs: a.Relay1Time);
+            result.Relay1Ok = gate.SetRelay(0, active: true, time100Ms: a.Relay1Time);
         if (a.Relay2Time > 0)
-            result.Relay2Ok = gate.SetRelay(1, on: true, timeMs: a.Relay2Time);
+            result.Relay2Ok = gate.SetRelay(1, active: true, time100Ms: a.Relay2Time);
 
         return result;
     }
