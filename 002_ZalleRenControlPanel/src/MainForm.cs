@@ -1370,6 +1370,8 @@ public sealed class MainForm : Form
             _settings.Load();
             LoadToUi();
             _lblConfigPath.Text = "File cấu hình: " + _settings.ConfigPath;
+            // Tài khoản đã lưu thì tự đăng nhập để lấy lại danh sách chi nhánh.
+            _ = TryAutoLoginAsync();
             // The health and gate clients are built from the Server port just loaded from
             // settings.
             _health = new HealthService((int)_numPort.Value);

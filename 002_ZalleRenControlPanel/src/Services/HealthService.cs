@@ -70,7 +70,7 @@ public sealed class HealthService
             // default(JsonElement) has ValueKind Undefined, which every Get* helper treats as
             // missing.
             if (!resp.IsSuccessStatusCode) return default;
-            await using var stream = await resp.Content.ReadAsStreamAsync(ct);
+            using var stream = await resp.Content.ReadAsStreamAsync(ct);
             using var doc = await JsonDocument.ParseAsync(stream, cancellationToken: ct);
             if (doc.RootElement.TryGetProperty("data", out var data) && data.ValueKind == JsonValueKind.Object)
             {
