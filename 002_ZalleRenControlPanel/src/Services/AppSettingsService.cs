@@ -11,9 +11,9 @@ namespace ZalleRen.ControlPanel.Services;
 /// </summary>
 public sealed class AppSettingsService
 {
-    private static readonly JsonSerializerOptions WriteOptions = new()
+    private static readonly JsonWriterOptions WriteOptions = new()
     {
-        WriteIndented = true,
+        Indented = true,
         Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping,
     };
 
@@ -35,7 +35,12 @@ public sealed class AppSettingsService
         _root = node as JsonObject ?? throw new InvalidDataException("appsettings.json phải là một object JSON.");
     }
 
-    public void Save() => File.WriteAllText(ConfigPath, _root.ToJsonString(WriteOptions));
+    public void Save()
+    {
+        using FileStream file = File.Create(ConfigPath);
+        using Utf8JsonWriter writer = new(file, WriteOptions);
+        _root.WriteTo(writer);
+    }
 
     public bool Has(params string[] keys) => Find(keys) is not null;
 
@@ -58,9 +63,11 @@ public sealed class AppSettingsService
 
     public void SetString(string value, params string[] keys) => Set(value, keys);
 
-    public void SetIntArray(IEnumerable<int> values, params string[] keys) => Set(ToArray(values), keys);
+    public void SetIntArray(IEnumerable<int> values, params string[] keys) =>
+        Set(new JsonArray(values.Select(v => (JsonNode?)v).ToArray()), keys);
 
-    public void SetStringArray(IEnumerable<string> values, params string[] keys) => Set(ToArray(values), keys);
+    public void SetStringArray(IEnumerable<string> values, params string[] keys) =>
+        Set(new JsonArray(values.Select(v => (JsonNode?)v).ToArray()), keys);
 
     /// <summary>
     /// Ghi mask + công suất anten vào entry của chi nhánh trong Gate:BranchProfiles (dạng
@@ -86,7 +93,7 @@ public sealed class AppSettingsService
             profiles.Add(entry);
         }
         entry["AntennaMask"] = mask;
-        entry["PowerPerAntenna"] = ToArray(power);
+        entry["PowerPerAntenna"] = new JsonArray(power.Select(v => (JsonNode?)v).ToArray());
     }
 
     private JsonNode? Find(string[] keys)
@@ -124,7 +131,4 @@ public sealed class AppSettingsService
         }
         return child;
     }
-
-    private static JsonArray ToArray<T>(IEnumerable<T> values) =>
-        new(values.Select(v => JsonValue.Create(v)).ToArray<JsonNode?>());
 }
