@@ -15,6 +15,7 @@
 #include <arpa/inet.h>
 #include <errno.h>
 #include <netinet/in.h>
+#include <stdarg.h>
 #include <stdio.h>
 #include <string.h>
 #include <sys/socket.h>
@@ -50,6 +51,19 @@ static int send_line(conn_t *c, const char *line)
 {
     size_t len = strlen(line);
     return send(c->fd, line, len, MSG_NOSIGNAL) == (ssize_t)len ? 0 : ERR_PEER_GONE;
+}
+
+/* Writes one actuator command line to the peer. */
+static int command(int handle, const char *fmt, ...)
+{
+    conn_t *c = get_conn(handle);
+    if (!c) return ERR_HANDLE;
+    char line[64];
+    va_list ap;
+    va_start(ap, fmt);
+    vsnprintf(line, sizeof line, fmt, ap);
+    va_end(ap);
+    return send_line(c, line);
 }
 
 /* Reads what the peer has sent so far without waiting; non-zero when the peer is gone. */
@@ -227,32 +241,20 @@ int SetBuzzer(unsigned char ConAddr, unsigned char onTime, unsigned char offTime
               unsigned char vol, int PortHandle)
 {
     (void)ConAddr;
-    conn_t *c = get_conn(PortHandle);
-    if (!c) return ERR_HANDLE;
-    char line[64];
-    snprintf(line, sizeof line, "BUZZER %d %d %d %d\n", onTime, offTime, Count, vol);
-    return send_line(c, line);
+    return command(PortHandle, "BUZZER %d %d %d %d\n", onTime, offTime, Count, vol);
 }
 
 int SetLED(unsigned char ConAddr, unsigned char onTime, unsigned char offTime, unsigned char Count,
            unsigned char color, int PortHandle)
 {
     (void)ConAddr;
-    conn_t *c = get_conn(PortHandle);
-    if (!c) return ERR_HANDLE;
-    char line[64];
-    snprintf(line, sizeof line, "LED %d %d %d %d\n", onTime, offTime, Count, color);
-    return send_line(c, line);
+    return command(PortHandle, "LED %d %d %d %d\n", onTime, offTime, Count, color);
 }
 
 int SetRelay(unsigned char ConAddr, unsigned char num, unsigned char status, unsigned char time, int PortHandle)
 {
     (void)ConAddr;
-    conn_t *c = get_conn(PortHandle);
-    if (!c) return ERR_HANDLE;
-    char line[64];
-    snprintf(line, sizeof line, "RELAY %d %d %d\n", num, status, time);
-    return send_line(c, line);
+    return command(PortHandle, "RELAY %d %d %d\n", num, status, time);
 }
 
 /* The stand-in has no RF front end: every antenna reports the same return loss. */
