@@ -67,7 +67,7 @@ public sealed class FakeReader : IDisposable
     public void Dispose() => _listener.Stop();
 }
 
-/// <summary>The service as Program.cs joins it, wired to a fake reader and a Galmevel stand-in on loopback.</summary>
+/// <summary>The service as Program.cs joins it (in memory), wired to a fake reader and a Galmevel stand-in on loopback.</summary>
 public sealed class GateHost : IAsyncDisposable
 {
     public const string Branch = "br-hn-01";
@@ -79,14 +79,16 @@ public sealed class GateHost : IAsyncDisposable
         GalmevelUrl = galmevel.Urls.First();
         Reader = reader;
         Factory = factory;
-        Http = factory.CreateClient();
     }
 
     public WebApplication Galmevel { get; }
     public string GalmevelUrl { get; }
     public FakeReader Reader { get; }
     public WebApplicationFactory<Program> Factory { get; }
-    public HttpClient Http { get; }
+    private HttpClient? _http;
+
+    /// <summary>A client of the in-memory server; the first use starts the service.</summary>
+    public HttpClient Http => _http ??= Factory.CreateClient();
 
     /// <summary>Starts everything; with waitForReader, returns once the worker has connected and cleared the reader.</summary>
     public static async Task<GateHost> StartAsync(bool waitForReader = true, params (string Key, string Value)[] settings)
@@ -113,7 +115,11 @@ public sealed class GateHost : IAsyncDisposable
             foreach (var (key, value) in all) b.UseSetting(key, value);
         });
         var host = new GateHost(galmevel, reader, factory);
-        if (waitForReader) Assert.NotNull(reader.WaitFor("CLEAR", 10000));
+        if (waitForReader)
+        {
+            _ = host.Http;
+            Assert.NotNull(reader.WaitFor("CLEAR", 10000));
+        }
         return host;
     }
 
@@ -147,7 +153,7 @@ public sealed class GateHost : IAsyncDisposable
 
     public async ValueTask DisposeAsync()
     {
-        Http.Dispose();
+        _http?.Dispose();
         await Factory.DisposeAsync();
         Reader.Dispose();
         await Galmevel.DisposeAsync();

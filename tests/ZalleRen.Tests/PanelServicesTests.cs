@@ -94,15 +94,15 @@ public class PanelServicesTests
         return port;
     }
 
-    [Fact]
-    public async Task Gate_client_and_health_poll_reach_the_service_on_its_http_port()
+    /// <summary>
+    /// The service on Kestrel with Program.cs's own listeners. On Linux the first start writes
+    /// localhost.pfx and then fails at the Windows-only root store step (Program.cs); the next start
+    /// uses the file.
+    /// </summary>
+    private static async Task<(GateHost Host, WebApplicationFactory<Program> Kestrel, int Port)> StartOnHttpPortAsync()
     {
-        Assert.False((await new HealthService(FreePort()).PollAsync()).Online);
-
         int port = FreePort();
-        await using var host = await GateHost.StartAsync(false);
-        // Kestrel with Program.cs's own listeners. On Linux the first start writes localhost.pfx and
-        // then fails at the Windows-only root store step (Program.cs); the next start uses the file.
+        var host = await GateHost.StartAsync(false);
         WebApplicationFactory<Program> Kestrel() => host.Factory.WithWebHostBuilder(b =>
         {
             b.UseSetting("Server:Port", port.ToString());
@@ -111,18 +111,38 @@ public class PanelServicesTests
         var factory = Kestrel();
         try { factory.UseKestrel(); factory.StartServer(); }
         catch (Exception) { await factory.DisposeAsync(); factory = Kestrel(); factory.UseKestrel(); factory.StartServer(); }
-        await using var _ = factory;
+        return (host, factory, port);
+    }
 
+    [Fact]
+    public async Task Health_poll_reports_the_gate_and_whitelist_or_offline()
+    {
+        Assert.False((await new HealthService(FreePort()).PollAsync()).Online);
+        var (host, kestrel, port) = await StartOnHttpPortAsync();
+        await using var _ = host;
+        await using var __ = kestrel;
         var health = new HealthService(port);
         await GateHost.EventuallyAsync(async () =>
             await health.PollAsync() is { Online: true, GateConnected: true, GateScanning: true, WhitelistCount: 3 }, 10000);
+    }
+
+    [Fact]
+    public async Task Gate_client_reaches_the_service_on_its_http_port()
+    {
+        var (host, kestrel, port) = await StartOnHttpPortAsync();
+        await using var _ = host;
+        await using var __ = kestrel;
         var gate = new GateClient(port);
-        Assert.True((await gate.CheckAsync(" e28011700000020f1a2b3c01 "))!.InWhitelist);
+        await GateHost.EventuallyAsync(async () => (await gate.CheckAsync(" e28011700000020f1a2b3c01 "))?.InWhitelist == true, 10000);
         Assert.Equal((3, 2), await gate.QueryAsync("3C0", 2) is { } q ? (q.Total, q.Returned) : default);
+        Assert.Equal(GateHost.Listed, (await gate.GetNearestAsync("E28011700000020F1A2B3C21", 1))![0].Code);
         Assert.True(await gate.ReloadAsync());
         var (ok, message) = await gate.TestAlarmAsync(100, 10, 1, 5, 0, 0);
         Assert.True(ok);
         Assert.StartsWith("Đã phát", message);
-        Assert.Equal(15, (await gate.GetDeviceConfigAsync())!.AntennaMask);
+        Assert.Equal("BUZZER 100 10 1 5", host.Reader.WaitFor("BUZZER"));
+        Assert.True(await gate.SetAntennaMaskAsync(3));
+        Assert.Equal(3, (await gate.GetDeviceConfigAsync())!.AntennaMask);
+        Assert.True((await gate.GetDiagnosticsAsync(0, 10))!.Enabled);
     }
 }
