@@ -21,7 +21,7 @@
 #include <sys/socket.h>
 #include <unistd.h>
 
-#define MAX_CONN 16
+#define MAX_CONN 64
 #define MAX_CFG 64
 #define IN_SIZE 8192
 
@@ -119,10 +119,6 @@ static int next_frame(conn_t *c, unsigned char *type, unsigned char *data, int m
 int OpenNetPort(int Port, const char *IPaddr, unsigned char *ComAddr, int *PortHandle)
 {
     (void)ComAddr;
-    int slot = -1;
-    for (int i = 0; i < MAX_CONN; i++) if (conns[i].fd <= 0) { slot = i; break; }
-    if (slot < 0) return ERR_CONNECT;
-
     struct sockaddr_in addr = {0};
     addr.sin_family = AF_INET;
     addr.sin_port = htons((unsigned short)Port);
@@ -131,10 +127,17 @@ int OpenNetPort(int Port, const char *IPaddr, unsigned char *ComAddr, int *PortH
     if (fd < 0) return ERR_CONNECT;
     if (connect(fd, (struct sockaddr *)&addr, sizeof addr) != 0) { close(fd); return ERR_CONNECT; }
 
-    memset(&conns[slot], 0, sizeof conns[slot]);
-    conns[slot].fd = fd;
-    *PortHandle = slot + 1;
-    return 0;
+    /* Several readers may be opened at once in one process: a free slot is claimed atomically. */
+    for (int i = 0; i < MAX_CONN; i++) {
+        if (!__sync_bool_compare_and_swap(&conns[i].fd, 0, -1)) continue;
+        conns[i].in_len = 0;
+        memset(conns[i].cfg_set, 0, sizeof conns[i].cfg_set);
+        conns[i].fd = fd;
+        *PortHandle = i + 1;
+        return 0;
+    }
+    close(fd);
+    return ERR_CONNECT;
 }
 
 int CloseNetPort(int PortHandle)

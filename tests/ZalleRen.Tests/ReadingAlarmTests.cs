@@ -76,7 +76,7 @@ public class ReadingAlarmTests
     [Fact]
     public async Task Only_person_directions_and_ir_channels_values_in_the_settings_count_as_presence()
     {
-        await using var host = await StartLoadedAsync(("Gate:Correlation:PersonDirections:0", "2"),
+        await using var host = await StartLoadedAsync(("Gate:Correlation:WindowMs", "10000"), ("Gate:Correlation:PersonDirections:0", "2"),
             ("Gate:Correlation:IrChannels:0", "1"), ("Gate:Correlation:IrActiveValues:0", "1"));
         host.Reader.Send(Frames.Tag(GateHost.Listed));
         host.Reader.Send(Frames.Person(1));
@@ -92,15 +92,19 @@ public class ReadingAlarmTests
     [Fact]
     public async Task With_no_presence_for_the_fallback_time_a_listed_chip_alarms_alone()
     {
-        await using var host = await StartLoadedAsync(("Gate:Correlation:PresenceFallbackSeconds", "1"));
-        host.Reader.Send(Frames.Tag(GateHost.Listed));
-        Assert.Null(host.Reader.WaitFor("BUZZER", 300));
-        await GateHost.EventuallyAsync(async () =>
-            (await host.GetAsync("/api/gate/runtime-stats")).GetProperty("presenceFallbackActive").GetBoolean());
+        await using var host = await StartLoadedAsync(("Gate:Correlation:PresenceFallbackSeconds", "1"),
+            ("Gate:Correlation:WindowMs", "300"));
+        async Task<bool> FallbackAsync() =>
+            (await host.GetAsync("/api/gate/runtime-stats")).GetProperty("presenceFallbackActive").GetBoolean();
+        host.Reader.Send(Frames.Person(1));
+        await GateHost.EventuallyAsync(async () => !await FallbackAsync());
+        await GateHost.EventuallyAsync(FallbackAsync);
 
-        host.Reader.Send(Frames.Tag("E28011700000020F1A2B3C02"));
+        host.Reader.Send(Frames.Tag(GateHost.Listed));
         Assert.NotNull(host.Reader.WaitFor("BUZZER"));
-        host.Reader.Send(Frames.Tag("E28011700000020F1A2B3C02"));
+        host.Reader.Send(Frames.Tag(GateHost.Listed));
         Assert.Null(host.Reader.WaitFor("BUZZER", 500));
+        var records = (await host.GetAsync("/api/gate/diagnostics")).GetProperty("records");
+        Assert.Contains("dự phòng", records[1].GetProperty("reason").GetString());
     }
 }
