@@ -1024,6 +1024,11 @@ public sealed class MainForm : Form
             return;
         }
         IReadOnlyList<WhitelistNearestDto>? nearest = await _gate.GetNearestAsync(r.Epc, 3);
+        // Another row may have been selected while this lookup ran; its own lookup fills the label.
+        if (!ReferenceEquals(_diagGrid.CurrentRow?.Tag, r))
+        {
+            return;
+        }
         if (nearest is null || nearest.Count == 0)
         {
             _lblNearest.Text = "";

@@ -588,9 +588,10 @@ public sealed class GateService : IGateService, IDisposable
         try
         {
             ConfigWriteStatus s = WriteVerifiedLocked(8, "CFG8 Message transmission", [0, 1], verify: true, readBackDelayMs: 40).Status;
-            // Unlike the other setters, a write that could not be verified also counts as success
-            // here, since the write call itself returned 0.
-            return s is ConfigWriteStatus.Verified or ConfigWriteStatus.AlreadySet or ConfigWriteStatus.WrittenUnverified;
+            // Unlike the other setters, a write that could not be verified (its read-back failed)
+            // also counts as success here, since the write call itself returned 0.
+            return s is ConfigWriteStatus.Verified or ConfigWriteStatus.AlreadySet or ConfigWriteStatus.WrittenUnverified
+                or ConfigWriteStatus.ReadBackFailed;
         }
         finally { _lock.Release(); }
     }

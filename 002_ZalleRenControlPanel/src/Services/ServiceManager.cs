@@ -80,10 +80,8 @@ public sealed class ServiceManager
         if (sc.Status is not ServiceControllerStatus.Stopped and not ServiceControllerStatus.StopPending)
         {
             sc.Stop();
-            sc.WaitForStatus(ServiceControllerStatus.Stopped, WaitTimeout);
         }
-        // A service in StopPending is not waited on here, so Start can throw if it has not
-        // finished stopping.
+        sc.WaitForStatus(ServiceControllerStatus.Stopped, WaitTimeout);
         sc.Start();
         sc.WaitForStatus(ServiceControllerStatus.Running, WaitTimeout);
     }
