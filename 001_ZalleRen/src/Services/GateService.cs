@@ -145,9 +145,9 @@ public sealed class GateService : IGateService, IDisposable
             // is handed to the returned message.
             byte[] buffer = new byte[MessageBufferSize];
             byte len = 0;
-            byte channel = 0, antenna = 0;
-            int ret = GateNativeMethods.GetChannelMessage(_comAddr, ref channel, buffer, ref len, ref antenna, _handle);
-            return new GateMessage(ret, channel, antenna, len, buffer);
+            byte packetNo = 0, msgType = 0;
+            int ret = GateNativeMethods.GetChannelMessage(_comAddr, ref packetNo, buffer, ref len, ref msgType, _handle);
+            return new GateMessage(ret, packetNo, msgType, len, buffer);
         }
         finally
         {
@@ -174,10 +174,10 @@ public sealed class GateService : IGateService, IDisposable
 
             byte total = 0;
             byte frames = 0;
-            byte channel = 0;
+            byte packetNo = 0;
             // _pollBuffer is reused across calls, which is only sound because every access to it
             // happens under _lock; each returned message gets its own copied data array.
-            returnCode = GateNativeMethods.GetChannelAdvMessage(_comAddr, ref channel, ref frames, _pollBuffer, ref total, _handle);
+            returnCode = GateNativeMethods.GetChannelAdvMessage(_comAddr, ref packetNo, ref frames, _pollBuffer, ref total, _handle);
 
             if (returnCode != 0 || total == 0 || frames == 0)
                 return Array.Empty<GateMessage>();
@@ -189,25 +189,25 @@ public sealed class GateService : IGateService, IDisposable
             for (int i = 0; i < frames; i++)
             {
                 if (offset >= total) break;
-                // Each sub-entry is laid out as [length][antenna][payload…], and length counts the
-                // antenna byte. For example, bytes 05 01 AA BB CC DD give antenna 1 with a 4-byte
+                // Each sub-entry is laid out as [length][type][payload…], and length counts the type
+                // byte. For example, bytes 05 01 AA BB CC DD give message type 1 with a 4-byte
                 // payload.
                 int entryLen = _pollBuffer[offset];
-                // Sub-entry length counts the antenna byte plus the payload. Anything
+                // Sub-entry length counts the type byte plus the payload. Anything
                 // inconsistent means the stream and frame count disagree — stop rather than misparse.
                 if (entryLen < 1 || offset + 1 + entryLen > total) break;
 
                 offset++;                 // skip the length byte
-                byte antenna = _pollBuffer[offset];
-                offset++;                 // skip the antenna byte
-                int dataLen = entryLen - 1; // payload bytes after the antenna byte
-                // An entryLen of 1 gives an antenna with an empty payload; the Max guard keeps the
+                byte msgType = _pollBuffer[offset];
+                offset++;                 // skip the type byte
+                int dataLen = entryLen - 1; // payload bytes after the type byte
+                // An entryLen of 1 gives a message with an empty payload; the Max guard keeps the
                 // array size non-negative.
                 var data = new byte[Math.Max(dataLen, 0)];
                 if (dataLen > 0) Array.Copy(_pollBuffer, offset, data, 0, dataLen);
                 offset += dataLen;
 
-                messages.Add(new GateMessage(0, channel, antenna, (byte)dataLen, data));
+                messages.Add(new GateMessage(0, packetNo, msgType, (byte)dataLen, data));
             }
             return messages;
         }
