@@ -250,7 +250,7 @@ public sealed class GateController : ControllerBase
         [FromQuery] byte? onTime, [FromQuery] byte? offTime, [FromQuery] byte? count,
         [FromQuery] byte? volume, [FromQuery] byte? relay1, [FromQuery] byte? relay2)
     {
-        if (volume > 10)
+        if (volume > GateAlarmAction.MaxVolume)
             return BadRequest(ApiResponse.Fail(
                 "volume tối đa là 10 (giao thức không có mức cao hơn)"));
         if (!_gate.Status.IsConnected)

@@ -6,8 +6,8 @@ public sealed record GateMessage(int ReturnCode, byte PacketNo, byte MsgType, by
     public bool IsInventory => GateMsgType.IsInventory(MsgType);
     public bool IsEas => GateMsgType.IsEas(MsgType);
     public bool IsTagBearing => IsInventory || IsEas;
-    public bool IsPerson => MsgType == 3;
-    public bool IsIr => MsgType == 4;
+    public bool IsPerson => MsgType == GateMsgType.Person;
+    public bool IsIr => MsgType == GateMsgType.Ir;
 
     /// <summary>
     /// Empty when the frame is too short to hold the six time bytes.

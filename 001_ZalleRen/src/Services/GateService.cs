@@ -248,7 +248,7 @@ public sealed class GateService : IGateService, IDisposable
     public bool Buzzer(byte onTime, byte offTime, byte count, byte volume)
     {
         // Volume is capped at 10, the top of the 0–10 scale that Decode shows as VOLUME=n/10.
-        if (volume > 10) volume = 10;
+        if (volume > GateAlarmAction.MaxVolume) volume = GateAlarmAction.MaxVolume;
         return Actuate($"còi on={onTime}×10ms off={offTime}×10ms count={count} vol={volume}",
             () => GateNativeMethods.SetBuzzer(_comAddr, onTime, offTime, count, volume, _handle));
     }
