@@ -137,7 +137,7 @@ builder.WebHost.ConfigureKestrel(options =>
         // certificate store.
         if (!File.Exists(certPath))
         {
-            using var rsa = System.Security.Cryptography.RSA.Create(2048);
+            using var rsa = RSA.Create(2048);
             var req = new CertificateRequest("CN=localhost", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
             req.CertificateExtensions.Add(new X509BasicConstraintsExtension(false, false, 0, false));
             var sanBuilder = new SubjectAlternativeNameBuilder();

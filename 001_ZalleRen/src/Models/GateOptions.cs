@@ -49,6 +49,6 @@ public sealed class GateOptions
 
     public byte RssiPhaseMode { get; set; }
 
-    [System.Obsolete("Dùng Gate:Correlation:DedupTtlMs và Gate:Correlation:CooldownMs thay thế.")]
+    [Obsolete("Dùng Gate:Correlation:DedupTtlMs và Gate:Correlation:CooldownMs thay thế.")]
     public int DedupeSeconds { get; set; }
 }

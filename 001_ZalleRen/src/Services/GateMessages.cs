@@ -21,9 +21,9 @@ public sealed record GateMessage(int ReturnCode, byte PacketNo, byte MsgType, by
     //     RSSI (1 byte)
     //     raw phase (deg = raw * 0.08789 % 180) and 24-bit frequency
     //     antenna id (antenna = XX + 1)
-    public System.Collections.Generic.List<GateTag> TryParseAllTags()
+    public List<GateTag> TryParseAllTags()
     {
-        var tags = new System.Collections.Generic.List<GateTag>();
+        var tags = new List<GateTag>();
         if (ReturnCode != 0 || MsgLength < 7 || !IsTagBearing) return tags;
 
         // Extra bytes that follow each tag code, depending on the message type.

@@ -425,7 +425,7 @@ public sealed class GateService : IGateService, IDisposable
                 byte s = p.Session ?? (cur.Length >= 2 ? cur[1] : (byte)0);
                 // Q is capped at 15, so a profile Q of 20 is written as 15. The Session byte is
                 // passed through unchanged.
-                Register(31, "CFG31 Inventory param (Q / Session)", [(byte)Math.Min(q, (byte)15), s]);
+                Register(31, "CFG31 Inventory param (Q / Session)", [Math.Min(q, (byte)15), s]);
             }
             else
             {
@@ -494,10 +494,8 @@ public sealed class GateService : IGateService, IDisposable
             for (byte ant = 0; ant < 8; ant++)
             {
                 byte loss = 0;
-                byte cur = ant;
-                // cur is a fresh copy of ant on each pass, so the lambda's antenna number stays
-                // fixed across busy retries. Port 0 is reported as ANT1.
-                int ret = RetryOnBusy(() => GateNativeMethods.GetRerurnLoss(_comAddr, cur, ref loss, _handle));
+                // Port 0 is reported as ANT1.
+                int ret = RetryOnBusy(() => GateNativeMethods.GetRerurnLoss(_comAddr, ant, ref loss, _handle));
                 // A failed read is stored as -1, which is distinct from any real byte value 0–255.
                 result[$"ANT{ant + 1}"] = ret == 0 ? loss : -1;
             }
