@@ -8,8 +8,8 @@ public sealed class GateDeviceProfile
     public const string SectionName = "Gate:Device";
 
     /// <summary>
-    /// The byte? fields are register values. Null appears to mean leave as is; the code that
-    /// applies them is not in this file.
+    /// The byte? fields are register values. Null leaves the register as the device has it
+    /// (GateService.ApplyProfile skips it).
     /// </summary>
     public byte? WorkMode { get; set; }
     public byte? EventEnable { get; set; }
@@ -19,7 +19,7 @@ public sealed class GateDeviceProfile
     public byte? PersonDirection { get; set; }
     public byte? IrTriggerEnable { get; set; }
     /// <summary>
-    /// Judging by the name, the unit is 100 ms, so 5 would mean 500 ms.
+    /// The unit is 100 ms, so 5 means 500 ms.
     /// </summary>
     public byte? IrTriggerDelay100Ms { get; set; }
     public byte? TagFilterSeconds { get; set; }
